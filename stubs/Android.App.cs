@@ -102,38 +102,29 @@ namespace Android.App
         }
     }
 
-    public class Notification : Java.Lang.Object
+    /// <summary>A notification keeps its channel, title, text and tap; the icon and style are for the tray's looks.</summary>
+    public class Notification(string channelId, string? title, string? text, PendingIntent? tap) : Java.Lang.Object
     {
-        public string ChannelId { get; private init; } = string.Empty;
-        public int SmallIcon { get; private init; }
-        public string? Title { get; private init; }
-        public string? Text { get; private init; }
-        public Style? ContentStyle { get; private init; }
-        public PendingIntent? ContentIntent { get; private init; }
-        public bool AutoCancel { get; private init; }
+        public string ChannelId => channelId;
+        public string? Title => title;
+        public string? Text => text;
+        public PendingIntent? ContentIntent => tap;
 
-        public class Builder : Java.Lang.Object
+        public class Builder(Context context, string channelId) : Java.Lang.Object
         {
-            readonly string channelId;
-            int icon;
             string? title, text;
-            Style? style;
             PendingIntent? tap;
-            bool autoCancel;
 
-            public Builder(Context context, string channelId) => this.channelId = channelId;
+            public Context Context => context;
 
-            public Builder SetSmallIcon(int value) => With(() => icon = value);
+            public Builder SetSmallIcon(int icon) => this;
+            public Builder SetStyle(Style? style) => this;
+            public Builder SetAutoCancel(bool autoCancel) => this;
             public Builder SetContentTitle(string? value) => With(() => title = value);
             public Builder SetContentText(string? value) => With(() => text = value);
-            public Builder SetStyle(Style? value) => With(() => style = value);
             public Builder SetContentIntent(PendingIntent? value) => With(() => tap = value);
-            public Builder SetAutoCancel(bool value) => With(() => autoCancel = value);
 
-            public Notification Build() => new()
-            {
-                ChannelId = channelId, SmallIcon = icon, Title = title, Text = text, ContentStyle = style, ContentIntent = tap, AutoCancel = autoCancel
-            };
+            public Notification Build() => new(channelId, title, text, tap);
 
             Builder With(Action change)
             {
@@ -146,13 +137,7 @@ namespace Android.App
 
         public class BigTextStyle : Style
         {
-            public string? Text { get; private set; }
-
-            public BigTextStyle BigText(string? text)
-            {
-                Text = text;
-                return this;
-            }
+            public BigTextStyle BigText(string? text) => this;
         }
     }
 
