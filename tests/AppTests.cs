@@ -1,5 +1,6 @@
 using Android.Content;
 using AndroidHost;
+using Avalonia.Controls;
 using Lordador.NativeShell;
 using Lordador.NativeShell.Android;
 using static Tests.Phone;
@@ -22,6 +23,22 @@ public class AppTests
     public void The_demo_opens_a_link_handed_in_before_start()
     {
         Assert.Contains("page: https://app.example.com/inbox\n", RunDemo("https://app.example.com/inbox"));
+    }
+
+    [Fact]
+    public void A_view_opens_the_link_handed_in_before_start_and_hands_other_sites_on()
+    {
+        Fresh();
+        var link = new Uri("https://app.example.com/inbox");
+        var options = ShellOptions.Create(new ShellApp { Name = "Demo", Start = Start }, GetType().Assembly, "", "1.0.0", false, link);
+        var web = Launcher.Run(() => (NativeWebView)new ShellView(options, Platform).Content!);
+        Assert.Equal(link, Launcher.Run(() => web.Source));
+
+        var away = new WebViewNavigationStartingEventArgs { Request = new Uri("https://example.org/away") };
+        var started = typeof(NativeWebView).GetField("_navigationStarted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        Launcher.Run(() => ((EventHandler<WebViewNavigationStartingEventArgs>)started.GetValue(web)!)(web, away));
+        Assert.True(away.Cancel);
+        Assert.Equal("https://example.org/away", Latest(Intent.ActionView)!.Data!.ToString());
     }
 
     [Fact]
