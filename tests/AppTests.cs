@@ -35,8 +35,7 @@ public class AppTests
         Assert.Equal(link, Launcher.Run(() => web.Source));
 
         var away = new WebViewNavigationStartingEventArgs { Request = new Uri("https://example.org/away") };
-        var started = typeof(NativeWebView).GetField("_navigationStarted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
-        Launcher.Run(() => ((EventHandler<WebViewNavigationStartingEventArgs>)started.GetValue(web)!)(web, away));
+        Launcher.Run(() => Raise(web, "_navigationStarted", away));
         Assert.True(away.Cancel);
         Assert.Equal("https://example.org/away", Latest(Intent.ActionView)!.Data!.ToString());
     }

@@ -30,8 +30,7 @@ static class Phone
     {
         // The web view's adapter is created: Avalonia raises AdapterCreated with the native handle.
         var native = new Android.Webkit.WebView(Launcher.Activity!);
-        var created = typeof(NativeWebView).GetField("AdapterCreated", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
-        ((EventHandler<WebViewAdapterEventArgs>?)created.GetValue(Web))?.Invoke(Web, new WebViewAdapterEventArgs(new PlatformHandle(native.Handle, "android.webkit.WebView")));
+        Raise(Web, "AdapterCreated", new WebViewAdapterEventArgs(new PlatformHandle(native.Handle, "android.webkit.WebView")));
         return native;
     }));
 
@@ -59,6 +58,10 @@ static class Phone
             Device.Granted[permission] = true;
         }
     }
+
+    /// <summary>Raises a web view's event as its native adapter would; headless Avalonia has none.</summary>
+    public static void Raise<T>(NativeWebView web, string handlers, T args) =>
+        ((EventHandler<T>)typeof(NativeWebView).GetField(handlers, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(web)!)(web, args);
 
     public static void Eventually(Func<bool> condition) =>
         Assert.True(SpinWait.SpinUntil(() => Launcher.Run(condition), TimeSpan.FromSeconds(10)), "timed out");
