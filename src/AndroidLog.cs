@@ -111,6 +111,7 @@ public partial class AndroidPlatform : IShellPlatform
 			var folder = Path.Combine(LegacyDownloads(), options.App.DownloadsName);
 			Directory.CreateDirectory(folder);
 			var path = FreePath(folder, fileName);
+			fileName = Path.GetFileName(path);
 			await File.WriteAllBytesAsync(path, content, ct);
 			Android.Media.MediaScannerConnection.ScanFile(context, [path], [type], null);
 		}

@@ -130,7 +130,7 @@ public class PlatformTests
 
         Assert.Equal([2], File.ReadAllBytes(Path.Combine(Device.Root, "Download", "Demo", "a (1).pdf")));
         Assert.Contains(Path.Combine(Device.Root, "Download", "Demo", "a (1).pdf"), Device.Scanned);
-        Assert.Equal("Saved to Download/Demo: a.pdf", Device.Toasts.Last());
+        Assert.Equal("Saved to Download/Demo: a (1).pdf", Device.Toasts.Last());
 
         Fresh();
         var refused = Platform.SaveFile("b.pdf", null, [3]);
