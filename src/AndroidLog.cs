@@ -531,31 +531,31 @@ public partial class AndroidPlatform : IShellPlatform
 /// Routes file choosers, capture permissions and new windows of the WebView to the platform.
 public class ShellChromeClient : Android.Webkit.WebChromeClient
 {
-	AndroidPlatform native;
+	AndroidPlatform platform;
 	Action<Uri?>? follow;
 
 	public ShellChromeClient(AndroidPlatform platform, Action<Uri?>? follow)
 	{
-		this.native = platform;
+		this.platform = platform;
 		this.follow = follow;
 	}
 
 	public override bool OnShowFileChooser(Android.Webkit.WebView? webView, Android.Webkit.IValueCallback? filePathCallback, Android.Webkit.WebChromeClient.FileChooserParams? fileChooserParams)
 	{
-		return native.ChooseFiles(webView?.Url, filePathCallback, fileChooserParams);
+		return platform.ChooseFiles(webView?.Url, filePathCallback, fileChooserParams);
 	}
 
 	public override void OnPermissionRequest(Android.Webkit.PermissionRequest? request)
 	{
 		if (request != null) {
-			native.AskCapture(request);
+			platform.AskCapture(request);
 		}
 	}
 
 	public override void OnPermissionRequestCanceled(Android.Webkit.PermissionRequest? request)
 	{
 		if (request != null) {
-			native.ForgetCapture(request);
+			platform.ForgetCapture(request);
 		}
 	}
 
@@ -599,9 +599,9 @@ public class WindowCatcher : Android.Webkit.WebViewClient
 /// Receives Android's native download request for a page in the shell.
 public class ShellDownloadListener : Java.Lang.Object, Android.Webkit.IDownloadListener
 {
-	AndroidPlatform native;
+	AndroidPlatform platform;
 
-	public ShellDownloadListener(AndroidPlatform platform) => this.native = platform;
+	public ShellDownloadListener(AndroidPlatform platform) => this.platform = platform;
 
 	public void OnDownloadStart(string? url, string? userAgent, string? contentDisposition, string? mimetype, long contentLength)
 	{
@@ -609,7 +609,7 @@ public class ShellDownloadListener : Java.Lang.Object, Android.Webkit.IDownloadL
 		var hasTarget = Uri.TryCreate(url, UriKind.Absolute, out var target)
 			&& target.Scheme is "https" or "http";
 		if (hasTarget) {
-			native.Download(target!, userAgent, contentDisposition, mimetype);
+			platform.Download(target!, userAgent, contentDisposition, mimetype);
 		}
 	}
 }
