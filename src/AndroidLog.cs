@@ -84,7 +84,7 @@ public partial class AndroidPlatform : IShellPlatform
 	public bool CanShare => true;
 	const string Channel = "shell";
 	const int FirstPermissionRequest = 4200;
-	const int PickFiles = 4101;
+	const int PickFiles = ShellActivity.FileChooserRequest;
 	readonly System.Collections.Concurrent.ConcurrentDictionary<int, TaskCompletionSource> Requests = new();
 	int nextRequest = FirstPermissionRequest;
 	bool askedNotifications;
