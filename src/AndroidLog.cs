@@ -141,7 +141,7 @@ public partial class AndroidPlatform : IShellPlatform
 		if (native == null || ShellActivity.Current == null) {
 			return Task.CompletedTask;
 		}
-		var printer = (Android.Print.PrintManager?)((Context)ShellActivity.Current).GetSystemService("print");
+		var printer = (Android.Print.PrintManager?)ShellActivity.Current.GetSystemService("print");
 		printer?.Print(options.App.Name, native.CreatePrintDocumentAdapter(options.App.Name)!, null);
 		return Task.CompletedTask;
 	}
@@ -268,7 +268,7 @@ public partial class AndroidPlatform : IShellPlatform
 	}
 
 	/// Puts the activity's task in the background so the launcher returns to the app.
-	public void Leave() => ((Android.App.Activity?)ShellActivity.Current)?.MoveTaskToBack(true);
+	public void Leave() => ShellActivity.Current?.MoveTaskToBack(true);
 
 	static string FileNameFor(Uri target, string? contentDisposition, string? mimeType)
 	{

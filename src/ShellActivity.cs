@@ -111,7 +111,7 @@ public abstract class ShellActivity : AvaloniaMainActivity
 
         // The application context outlives this activity, so a read still running after the
         // activity goes away has a context to query.
-        var context = ApplicationContext ?? (Context)this;
+        var context = ApplicationContext ?? this;
         _ = Task.Run(() => AndroidShellApp.Receive(ShareIntent.Read(context, intent)));
     }
 
