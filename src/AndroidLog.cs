@@ -606,10 +606,8 @@ public class ShellDownloadListener : Java.Lang.Object, Android.Webkit.IDownloadL
 	public void OnDownloadStart(string? url, string? userAgent, string? contentDisposition, string? mimetype, long contentLength)
 	{
 		// Only http and https downloads are passed on; other schemes are ignored.
-		var hasTarget = Uri.TryCreate(url, UriKind.Absolute, out var target)
-			&& target.Scheme is "https" or "http";
-		if (hasTarget) {
-			platform.Download(target!, userAgent, contentDisposition, mimetype);
+		if (Uri.TryCreate(url, UriKind.Absolute, out var target) && target.Scheme is "https" or "http") {
+			platform.Download(target, userAgent, contentDisposition, mimetype);
 		}
 	}
 }
